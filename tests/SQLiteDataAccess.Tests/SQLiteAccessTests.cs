@@ -105,16 +105,19 @@ namespace SQLiteDataAccess.Tests
         }
 
         [Fact]
-        public void Close_ReleasesTheFileWithItsData()
+        public void Close_LeavesItClosedAndOpenableAgain()
         {
-            SQLiteAccess db = NewDb();
-            Assert.True(db.IsOpen());
-
-            db.Close();
-
-            using (SQLiteAccess other = new SQLiteAccess(DbPath()))
+            using (SQLiteAccess db = NewDb())
             {
-                Assert.Equal(1L, other.ExecuteScalar("SELECT count(*) FROM t"));
+                Assert.True(db.IsOpen());
+
+                db.Close();
+
+                Assert.False(db.IsOpen());
+                Assert.Equal("Error. Database is not open.", Assert.Throws<Exception>(() => db.ExecuteScalar("SELECT 1")).Message);
+
+                db.Open(DbPath());
+                Assert.Equal("one", db.ExecuteScalar("SELECT name FROM t WHERE id = 1"));
             }
         }
 

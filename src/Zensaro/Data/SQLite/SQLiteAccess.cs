@@ -180,6 +180,7 @@ namespace Zensaro.Data.SQLite
                 Connection.Close();
 
                 Connection.Dispose();
+                Connection = null;
             }
         }
 
