@@ -361,6 +361,30 @@ namespace SQLiteDataAccess.Tests
         }
 
         [Fact]
+        public void Close_DetachesOnlyWhatIsStillAttached()
+        {
+            NewDb("a.db").Dispose();
+            NewDb("b.db").Dispose();
+
+            using (SQLiteAccess db = NewDb())
+            {
+                db.Attach(DbPath("a.db"), "a");
+                db.Attach(DbPath("b.db"), "b");
+                db.Detach("a");
+
+                db.Close();
+                Assert.False(db.IsOpen());
+
+                // Opening another file drops what was attached to the earlier connection.
+                db.Open(DbPath());
+                db.Attach(DbPath("a.db"), "a");
+                db.Open(DbPath("b.db"));
+                db.Close();
+                Assert.False(db.IsOpen());
+            }
+        }
+
+        [Fact]
         public void TableExists_FindsOnlyExistingTables()
         {
             using (SQLiteAccess db = NewDb())

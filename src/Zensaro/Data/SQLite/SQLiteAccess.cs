@@ -131,6 +131,8 @@ namespace Zensaro.Data.SQLite
                 // The connection object is reused, and ADO.NET does not allow ConnectionString to
                 // change while it is open, so any earlier database is closed first.
                 Connection.Close();
+                // The databases attached to it are gone with it.
+                attachedAliases.Clear();
             }
 
             // Prepare the connection string - adding the datasource, page size
@@ -172,7 +174,8 @@ namespace Zensaro.Data.SQLite
 
             if (IsOpen())
             {
-                foreach (string alias in attachedAliases)
+                // Detach removes each alias from the list, so loop over a copy.
+                foreach (string alias in new List<string>(attachedAliases))
                 {
                     Detach(alias);
                 }
@@ -667,6 +670,8 @@ namespace Zensaro.Data.SQLite
                         SQLiteDataAccess.SQLiteAccessResource.AttachDatabase,
                         escapedName,
                         alias));
+
+                attachedAliases.Add(alias);
             }
             catch
             {
@@ -698,6 +703,8 @@ namespace Zensaro.Data.SQLite
                     string.Format(
                     SQLiteDataAccess.SQLiteAccessResource.DetachDatabase,
                     escapedName));
+
+                attachedAliases.Remove(databaseName);
             }
             catch
             {
