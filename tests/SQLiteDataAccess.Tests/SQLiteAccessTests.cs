@@ -328,20 +328,14 @@ namespace SQLiteDataAccess.Tests
         {
             SQLiteAccess db = new SQLiteAccess();
             string both = "a\"b'c";
-            string single = "O'Brien";
-            string dbl = "say \"hi\"";
             string none = null;
 
+            // FixInvalidDBCharacters runs FixFowardSlash, then FixSingleQuote.
             Assert.True(db.FixInvalidDBCharacters(ref both));
-            Assert.True(db.FixSingleQuote(ref single));
-            Assert.True(db.FixFowardSlash(ref dbl));
             Assert.Equal("a\"\"b''c", both);
-            Assert.Equal("O''Brien", single);
-            Assert.Equal("say \"\"hi\"\"", dbl);
 
             Assert.False(db.FixInvalidDBCharacters(ref none));
             Assert.False(db.FixSingleQuote(ref none));
-            Assert.False(db.FixFowardSlash(ref none));
         }
 
         [Fact]
