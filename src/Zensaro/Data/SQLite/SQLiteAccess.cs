@@ -313,10 +313,12 @@ namespace Zensaro.Data.SQLite
 
             try
             {
-                // Create the Data Adapter and Fill the Table.
-                SQLiteDataAdapter adapter = new SQLiteDataAdapter(commandText, Connection);
-
-                adapter.Fill(dt);
+                // Create the Data Adapter and Fill the Table; disposing it also disposes its
+                // select command.
+                using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(commandText, Connection))
+                {
+                    adapter.Fill(dt);
+                }
             }
             catch (Exception e)
             {
@@ -456,14 +458,19 @@ namespace Zensaro.Data.SQLite
             if (transaction != null)
             {
                 // Commit happens before Dispose, so work is kept only when commitTransaction is
-                // true.
-                if (commitTransaction)
+                // true. A failed commit still ends the transaction before the error goes on.
+                try
                 {
-                    CommitTransaction();
+                    if (commitTransaction)
+                    {
+                        CommitTransaction();
+                    }
                 }
-
-                transaction.Dispose();
-                transaction = null;
+                finally
+                {
+                    transaction.Dispose();
+                    transaction = null;
+                }
             }
         }
 
